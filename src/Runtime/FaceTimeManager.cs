@@ -311,7 +311,7 @@ internal sealed class FaceTimeManager
             // When the call has already ended, a rebuilt feed would otherwise
             // stay alive until the next idle keep-alive window. Destroy it now
             // when the user has chosen the immediate teardown policy.
-            if (_config.TeardownBehaviour.Value == TeardownMode.Destroy)
+            if (_config.TeardownBehaviour.Value == TeardownMode.DestroyImmediately)
             {
                 DestroyFeed();
             }
@@ -720,6 +720,8 @@ internal sealed class FaceTimeManager
         // A rebuilt feed rotates its texture out from under the screen, so
         // follow it rather than leaving the phone showing a destroyed one.
         _feed.TextureChanged += HandleFeedTextureChanged;
+        // Its first texture was made before anyone was listening.
+        HandleFeedTextureChanged(_feed.Texture);
         _targetKey = NoTargetKey;
         return true;
     }
@@ -763,7 +765,7 @@ internal sealed class FaceTimeManager
         _screen.SetTexture(null);
 
         // The caller at the other end is gone, so their picture goes with them.
-        if (_config.TeardownBehaviour.Value == TeardownMode.Destroy)
+        if (_config.TeardownBehaviour.Value == TeardownMode.DestroyImmediately)
         {
             _preview.Dispose();
         }
@@ -778,11 +780,11 @@ internal sealed class FaceTimeManager
                 // Stays hot: the next call is instantaneous and keeps its target.
                 break;
 
-            case TeardownMode.Destroy:
+            case TeardownMode.DestroyImmediately:
                 DestroyFeed();
                 break;
 
-            case TeardownMode.DisableWhileIdle:
+            case TeardownMode.DisableOnly:
             case TeardownMode.DisableThenDestroyWhenIdle:
                 if (_feed != null && !_feed.IsDead)
                 {
