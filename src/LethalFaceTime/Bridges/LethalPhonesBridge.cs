@@ -193,21 +193,7 @@ internal static class LethalPhonesBridge
         }
 
         Transform screen = switchboard.transform.Find(SwitchboardScreenName);
-        if (screen != null)
-        {
-            return screen;
-        }
-
-        // Not a direct child: LethalPhones may have nested it deeper in the prefab.
-        foreach (Transform child in switchboard.GetComponentsInChildren<Transform>(true))
-        {
-            if (child.name == SwitchboardScreenName)
-            {
-                return child;
-            }
-        }
-
-        return null;
+        return screen != null ? screen : null;
     }
 
     /// <summary>The layer of the local first-person handset, so a call camera can leave it out; -1 when there is none.</summary>
