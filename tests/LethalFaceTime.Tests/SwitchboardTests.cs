@@ -20,7 +20,7 @@ public class SwitchboardTests
         Transform up = board.transform.Find("UpCube"), down = board.transform.Find("DownCube");
 
         Transform knob = board.transform.Find("LethalFaceTime.MonitorKnob");
-        Assert.Equal(((up.localPosition + down.localPosition) * 0.5f).ToString(), knob.localPosition.ToString());
+        Assert.True(knob.localPosition == (up.localPosition + down.localPosition) * 0.5f);
         MeshRenderer disc = board.transform.Find("LethalFaceTime.MonitorKnobMesh").GetComponent<MeshRenderer>();
         Assert.True(disc.enabled && disc.gameObject.activeInHierarchy);
         Assert.Same(board.transform.Find("SwitchboardMesh").GetComponent<MeshRenderer>().sharedMaterial, disc.sharedMaterial);
@@ -36,10 +36,10 @@ public class SwitchboardTests
         session.Frames();
         Transform canvas = board.transform.Find("SwitchboardScreen").GetComponentInChildren<Canvas>().transform;
         RawImage feed = canvas.Find("LethalFaceTime.SwitchboardScreen").GetComponent<RawImage>();
-        Assert.NotNull(feed.texture);
+        Assert.NotNull(Session.BodyCamDrawing(feed.texture));
         Assert.Equal(ScreenLook.Tint(session.Config, 0f), feed.color);
         RawImage preview = canvas.Find("LethalFaceTime.SwitchboardPreview").GetComponent<RawImage>();
-        Assert.NotNull(preview.texture);
+        Assert.NotNull(Session.BodyCamDrawing(preview.texture));
         Assert.Equal(new Vector2(1f, 0f), preview.rectTransform.anchorMin);
 
         int selected = board.selectedIndex;
@@ -55,5 +55,30 @@ public class SwitchboardTests
         Assert.Null(canvas.Find("LethalFaceTime.SwitchboardScreen"));
         down.GetComponent<InteractTrigger>().Interact(session.Local.transform);
         Assert.NotEqual(selected, board.selectedIndex);
+    }
+
+    [Fact]
+    public void ViewFollowsTheLobbyAndShowsACallerOnlyWhileTheirPhoneIsOpen()
+    {
+        using var session = new Session(otherPlayers: 2);
+        session.Frames(2);
+        SwitchboardPhone board = session.Game.Switchboard;
+        var transport = NetworkManager.Singleton.StandInTransport;
+
+        transport.Deliver(1, "LethalFaceTime.SwitchboardView", new byte[] { 1 });
+        Assert.Contains(transport.Sent, m => m.ToClientId == 2 && m.Name == "LethalFaceTime.SwitchboardView" && m.Payload[0] == 1);
+
+        session.Call(session.OtherPhone, board);
+        Transform canvas = board.transform.Find("SwitchboardScreen").GetComponentInChildren<Canvas>().transform;
+        Assert.Null(canvas.Find("LethalFaceTime.SwitchboardScreen").GetComponent<RawImage>().texture);
+        Assert.Null(canvas.Find("LethalFaceTime.SwitchboardPreview")?.GetComponent<RawImage>().texture);
+        int selected = board.selectedIndex;
+        board.transform.Find("UpCube").GetComponent<InteractTrigger>().Interact(session.Local.transform);
+        Assert.NotEqual(selected, board.selectedIndex);
+
+        session.OtherPhone.ToggleActive(true);
+        session.Frames();
+        Assert.NotNull(Session.BodyCamDrawing(canvas.Find("LethalFaceTime.SwitchboardScreen").GetComponent<RawImage>().texture));
+        Assert.NotNull(canvas.Find("LethalFaceTime.SwitchboardPreview").GetComponent<RawImage>().texture);
     }
 }
