@@ -125,12 +125,9 @@ namespace BepInEx.Logging
             }
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -411,18 +408,6 @@ namespace BepInEx.Configuration
         }
 
         /// <summary>Reads the file again: bound entries take the values now in it (raising SettingChanged for each that changed).</summary>
-        public void Reload()
-        {
-            ReadFile();
-            foreach (ConfigEntryBase entry in _entries)
-            {
-                if (_orphanedEntries.Remove((entry.Definition.Section, entry.Definition.Key), out string text))
-                {
-                    entry.SetSerializedValue(text);
-                }
-            }
-        }
-
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
             if (SaveOnConfigSet)

@@ -225,7 +225,6 @@ namespace Unity.Netcode
 
         public int Position => _handle.Position;
         public int Length => _handle.Length;
-        public int Capacity => _handle.Data.Length;
 
         public static int GetWriteSize<T>(in T value) where T : unmanaged => Unsafe.SizeOf<T>();
 

@@ -89,7 +89,6 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original, null);
 
@@ -664,15 +663,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null)
-            {
-                routine._done = true;
-                _routines.Remove(routine);
-            }
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in _routines)
@@ -1018,7 +1008,6 @@ namespace UnityEngine
             siblings.Insert(Math.Clamp(index, 0, siblings.Count), this);
         }
 
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
 
         internal virtual Vector3 GetLocalPosition() => _localPosition;
         internal virtual void SetLocalPosition(Vector3 value) => _localPosition = value;
@@ -1059,12 +1048,6 @@ namespace UnityEngine
             set => rotation = Quaternion.Euler(value);
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => _localRotation.eulerAngles;
-            set => _localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
         public Vector3 forward
@@ -1098,9 +1081,7 @@ namespace UnityEngine
             return new Vector3(Divide(local.x, _localScale.x), Divide(local.y, _localScale.y), Divide(local.z, _localScale.z));
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
 
@@ -1212,7 +1193,6 @@ namespace UnityEngine
             set => _aspect = value;
         }
 
-        public void ResetAspect() => _aspect = null;
     }
 
     public sealed class Light : Behaviour
@@ -1232,20 +1212,11 @@ namespace UnityEngine
     {
     }
 
-    public struct AnimatorStateInfo
-    {
-        internal string _name;
-
-        public bool IsName(string name) => _name != null && (_name == name || "Base Layer." + _name == name);
-    }
-
     public sealed class Animator : Behaviour
     {
         private string? _state;
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => _state = stateName;
-
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new() { _name = _state! };
     }
 
     public class Renderer : Component
@@ -1281,12 +1252,6 @@ namespace UnityEngine
                 copy[0] = value;
                 _materials = copy;
             }
-        }
-
-        public Material?[] sharedMaterials
-        {
-            get => (Material?[])_materials.Clone();
-            set => _materials = (Material?[])value.Clone();
         }
 
         // As in Unity: the first use makes this renderer its own copy of the shared material.
@@ -1391,16 +1356,6 @@ namespace UnityEngine
             }
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat)
-            {
-                x = ((x % width) + width) % width;
-                y = ((y % height) + height) % height;
-            }
-            return _pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-        }
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
         }
@@ -1408,8 +1363,6 @@ namespace UnityEngine
 
     public sealed class RenderTexture : Texture
     {
-        private bool _created;
-
         public RenderTexture(int width, int height, int depth)
         {
             this.width = width;
@@ -1418,18 +1371,6 @@ namespace UnityEngine
         }
 
         public int depth { get; set; }
-
-        public bool Create() => _created = true;
-
-        public bool IsCreated() => _created;
-
-        public void Release() => _created = false;
-
-        internal override void DestroyNow()
-        {
-            Release();
-            base.DestroyNow();
-        }
     }
 
     // ---------------------------------------------------------------- enums and layers
@@ -1538,8 +1479,6 @@ namespace UnityEngine
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
@@ -1548,10 +1487,6 @@ namespace UnityEngine
         public static float Atan(float f) => MathF.Atan(f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
-
-        public static float MoveTowards(float current, float target, float maxDelta) =>
-            Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
     }
 
     public struct Vector2Int : IEquatable<Vector2Int>
@@ -1692,7 +1627,6 @@ namespace UnityEngine
             return sqr < float.Epsilon ? zero : onNormal * (Dot(vector, onNormal) / sqr);
         }
 
-        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) => vector - Project(vector, planeNormal);
 
         public static float Angle(Vector3 from, Vector3 to)
         {
