@@ -55,6 +55,12 @@ public class SwitchboardTests
         Assert.Null(canvas.Find("LethalFaceTime.SwitchboardScreen"));
         down.GetComponent<InteractTrigger>().Interact(session.Local.transform);
         Assert.NotEqual(selected, board.selectedIndex);
+
+        knob.GetComponent<InteractTrigger>().Interact(session.Local.transform);
+        session.Frames(2);
+        var order = Enumerable.Range(0, canvas.childCount).Select(i => canvas.GetChild(i).name).ToList();
+        Assert.True(order.FindIndex(name => name.StartsWith("LethalFaceTime.SwitchboardPreview"))
+            > order.FindLastIndex(name => name.StartsWith("LethalFaceTime.SwitchboardScreen")), string.Join(", ", order));
     }
 
     [Fact]

@@ -260,6 +260,7 @@ namespace LethalFaceTime.Runtime
             _localPose.Release();
             ReleaseCamera();
             HidePreview();
+            _preview.Dispose();
             Plugin.LogVerbose("Switchboard caller view off: " + reason + ".");
         }
 
