@@ -644,8 +644,9 @@ internal sealed class FaceTimeManager
             return;
         }
 
-        // A rear camera on a player is left alone here.
-        if (_facing == CameraFacing.Rear && _currentTarget.IsPlayer)
+        // A rear camera on a player is left alone here, unless the rig mounts it on their phone.
+        if (_facing == CameraFacing.Rear && _currentTarget.IsPlayer
+            && !(_config.MountCameraOnPhone.Value && _currentTarget.PhoneModel != null))
         {
             return;
         }

@@ -70,6 +70,19 @@ public class KeybindTests
         Transform camera = PhoneCamera(session);
         Assert.True(Vector3.Distance(camera.position, eyes.position) < 0.001f);
         Assert.True(Vector3.Dot(camera.forward, eyes.forward) > 0.999f);
+
+        // Mounted on their handset, the rear camera keeps its place there while they walk.
+        session.LocalPhone.HangupButtonPressed();
+        session.Config.MountCameraOnPhone.Value = true;
+        session.CallOther();
+        Transform handset = session.OtherPhone.serverPhoneModel.transform;
+        for (int frame = 0; frame < 3; frame++)
+        {
+            session.Other.transform.position += new Vector3(0.25f, 0f, 0f);
+            session.Frames(1);
+            Vector3 lens = handset.position - handset.forward * session.Config.PhoneLensClearance.Value;
+            Assert.True(Vector3.Distance(PhoneCamera(session).position, lens) < 0.001f);
+        }
     }
 
     [Fact]
