@@ -17,7 +17,7 @@ StandInGame.RunFrames(10);
 
 PlayerPhone local = game.PhoneOf(game.LocalPlayer);
 PlayerPhone other = game.PhoneOf(game.Players[1]);
-Transform canvas = local.localPhoneModel.transform.Find("PhoneTop/PhoneCanvas");
+Transform canvas = local.localPhoneModel.transform.Find("LocalPhoneModel/PhoneTop/PhoneCanvas");
 
 local.CallNumber(other.phoneNumber);
 StandInGame.RunFrames(5);

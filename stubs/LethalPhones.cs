@@ -280,7 +280,7 @@ namespace Scoops.misc
             int level = lost >= 3 ? 0 : 3 - lost;
             foreach (GameObject model in new[] { localPhoneModel, serverPhoneModel })
             {
-                Transform? canvas = model != null ? model.transform.Find("PhoneTop/PhoneCanvas") : null;
+                Transform? canvas = model != null ? model.transform.Find(model.name + "/PhoneTop/PhoneCanvas") : null;
                 if (canvas == null)
                 {
                     continue;
@@ -356,10 +356,15 @@ namespace Scoops.misc
             UpdateCallingUI();
         }
 
-        /// <summary>A handset: a body renderer and PhoneTop/PhoneCanvas, a portrait screen facing along the handset's forward.</summary>
+        /// <summary>
+        /// A handset holding a model of the same name: a body renderer and PhoneTop/PhoneCanvas, a portrait screen
+        /// facing along the handset's forward. LethalPhones finds its nodes under that inner model.
+        /// </summary>
         private static GameObject BuildHandset(string name)
         {
+            var handset = new GameObject(name);
             var model = new GameObject(name);
+            model.transform.SetParent(handset.transform, false);
             model.AddComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, new Vector3(0.07f, 0.14f, 0.015f));
 
             var top = new GameObject("PhoneTop");
@@ -385,7 +390,7 @@ namespace Scoops.misc
                 widget.SetActive(icon == "Ring");
             }
 
-            return model;
+            return handset;
         }
 
         private static GameObject AddWidget(Transform screen, string name)

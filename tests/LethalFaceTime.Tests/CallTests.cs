@@ -14,7 +14,7 @@ public class CallTests
     private static RawImage Video(Session session) => Session.Image(session.LocalPhone, "LethalFaceTime.PhoneVideo");
 
     private static GameObject Widget(PlayerPhone phone, string name) =>
-        phone.localPhoneModel.transform.Find("PhoneTop/PhoneCanvas/" + name).gameObject;
+        phone.localPhoneModel.transform.Find("LocalPhoneModel/PhoneTop/PhoneCanvas/" + name).gameObject;
 
     private static float ArmWeight(PlayerPhone phone) =>
         ((ChainIKConstraint)AccessTools.Field(typeof(PlayerPhone), "serverLeftArmRig").GetValue(phone)).weight;
@@ -31,7 +31,7 @@ public class CallTests
         session.CallOther();
 
         RawImage video = Video(session);
-        Assert.Same(phone.localPhoneModel.transform.Find("PhoneTop/PhoneCanvas"), video.transform.parent);
+        Assert.Same(phone.localPhoneModel.transform.Find("LocalPhoneModel/PhoneTop/PhoneCanvas"), video.transform.parent);
         Assert.True(video.enabled);
         BodyCamComponent bodyCam = Session.BodyCamDrawing(video.texture);
         Transform lens = bodyCam.GetCamera().transform;

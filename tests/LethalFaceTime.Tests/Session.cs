@@ -70,8 +70,9 @@ internal sealed class Session : IDisposable, ILogListener
     /// <summary>A named image on a handset's screen canvas, or null.</summary>
     public static RawImage Image(PlayerPhone phone, string name, bool firstPerson = true)
     {
-        GameObject model = firstPerson ? phone.localPhoneModel : phone.serverPhoneModel;
-        Transform found = model.transform.Find("PhoneTop/PhoneCanvas/" + name);
+        Transform found = firstPerson
+            ? phone.localPhoneModel.transform.Find("LocalPhoneModel/PhoneTop/PhoneCanvas/" + name)
+            : phone.serverPhoneModel.transform.Find("ServerPhoneModel/PhoneTop/PhoneCanvas/" + name);
         return found != null ? found.GetComponent<RawImage>() : null;
     }
 

@@ -11,7 +11,7 @@ namespace LethalFaceTime.Runtime;
 internal sealed class PhoneScreen
 {
     private const string LayerName = "LethalFaceTime.PhoneVideo";
-    private const string CanvasPath = "PhoneTop/PhoneCanvas";
+    private const string CanvasPath = "LocalPhoneModel/PhoneTop/PhoneCanvas";
 
     /// <summary>LethalPhones' own screen widgets, taken out of the picture while video plays.</summary>
     private static readonly string[] WidgetNames =

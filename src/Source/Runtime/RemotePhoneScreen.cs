@@ -16,7 +16,7 @@ namespace LethalFaceTime.Runtime
     internal sealed class RemotePhoneScreen : IDisposable
     {
         private const string LayerName = "LethalFaceTime.RemotePhoneVideo";
-        private const string CanvasPath = "PhoneTop/PhoneCanvas";
+        private const string CanvasPath = "ServerPhoneModel/PhoneTop/PhoneCanvas";
 
         private readonly FaceTimeConfig _config;
         private readonly MonoBehaviour _host;
