@@ -32,9 +32,14 @@ public class RemotePhoneScreenTests
     [Fact]
     public void AnOpenPhoneInViewShowsTheFarEndAndTheOwnPreviewInTheAnnouncedCorner()
     {
-        using var session = new Session(otherPlayers: 2);
+        using var session = new Session("[Compatibility]\nRequireBodyCamShipUpgrade = true\n", otherPlayers: 2);
         (PlayerPhone phone, PlayerControllerB far) = OtherOnACall(session, ScreenCorner.TopLeft);
+        Assert.Empty(Session.BodyCams);
+        Assert.Null(Video(phone));
+        Assert.Single(session.Log, line => line.StartsWith("Other players' phone screens are waiting on the ship's Bodycam upgrade"));
 
+        session.Game.PlaceShipUpgrade("Bodycam");
+        session.Frames(2);
         Transform farCamera = Session.BodyCamDrawing(Video(phone).texture).GetCamera().transform;
         Assert.True(Vector3.Distance(farCamera.position, far.playerGlobalHead.position) < 1.5f);
         Transform ownCamera = Session.BodyCamDrawing(Preview(phone).texture).GetCamera().transform;

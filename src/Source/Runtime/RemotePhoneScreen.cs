@@ -30,6 +30,7 @@ namespace LethalFaceTime.Runtime
         private FaceTimeFeed _feed;
         private CallTarget _target;
         private int _targetKey;
+        private bool _warnedLocked;
 
         public RemotePhoneScreen(FaceTimeConfig config, MonoBehaviour host, FacingSync facingSync, PlayerControllerB player)
         {
@@ -71,6 +72,19 @@ namespace LethalFaceTime.Runtime
             Canvas canvas = screen != null ? screen.GetComponent<Canvas>() : null;
             if (canvas == null)
                 return false;
+
+            // The same purchase check as the local handset: nothing is filmed before the upgrade is placed.
+            if (_config.RequireBodyCamShipUpgrade.Value && !OpenBodyCamsBridge.BodyCamsAreUnlocked())
+            {
+                if (!_warnedLocked)
+                {
+                    _warnedLocked = true;
+                    Plugin.Log.LogWarning("Other players' phone screens are waiting on the ship's Bodycam upgrade, because Compatibility/RequireBodyCamShipUpgrade is enabled. " +
+                        "Buy the upgrade, or set that option to false.");
+                }
+                Hide();
+                return true;
+            }
 
             CallTarget target = LethalPhonesBridge.ResolveTarget(call.RemotePhone);
             if (!target.IsValid || (!target.IsPlayer && !_config.ShowVideoForNonPlayerCallers.Value))
