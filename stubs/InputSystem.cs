@@ -20,7 +20,7 @@ namespace UnityEngine.InputSystem
     public class Keyboard
     {
         /// <summary>The frame in which each key counts as pressed.</summary>
-        private readonly Dictionary<Key, int> _pressedInFrame = new Dictionary<Key, int>();
+        internal readonly Dictionary<Key, int> _pressedInFrame = new Dictionary<Key, int>();
 
         public static Keyboard current { get; } = new Keyboard();
 

@@ -816,7 +816,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every live object and resets Time, for the next test.</summary>
+        /// <summary>Destroys every live object, resets Time and forgets key presses, for the next test.</summary>
         public static void Reset()
         {
             foreach (Object o in Object.Registry.ToArray())
@@ -838,6 +838,7 @@ namespace UnityEngine
             Time.frameCount = 0;
             Time.deltaTime = 0f;
             Time.time = 0f;
+            InputSystem.Keyboard.current._pressedInFrame.Clear();
         }
 
         private static bool IsRunning(MonoBehaviour b) => !b._destroyed && b._awoken && b.enabled && b.gameObject.activeInHierarchy;
