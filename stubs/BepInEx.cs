@@ -290,9 +290,6 @@ namespace BepInEx.Configuration
             _value = ClampValue(defaultValue);
         }
 
-        /// <summary>Raised when this entry's value changes.</summary>
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -306,7 +303,6 @@ namespace BepInEx.Configuration
 
                 _value = value;
                 OnSettingChanged(this);
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -324,10 +320,6 @@ namespace BepInEx.Configuration
 
         /// <summary>Lines of the file that no plugin has bound (yet), keyed by section and key; kept when the file is rewritten.</summary>
         private readonly Dictionary<(string Section, string Key), string> _orphanedEntries = new Dictionary<(string, string), string>();
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -407,7 +399,7 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, writer.ToString());
         }
 
-        /// <summary>Reads the file again: bound entries take the values now in it (raising SettingChanged for each that changed).</summary>
+        /// <summary>An entry's value changed: saves the file if SaveOnConfigSet is on, then raises SettingChanged.</summary>
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
             if (SaveOnConfigSet)

@@ -62,7 +62,6 @@ namespace UnityEngine.InputSystem
             DontUseShortDisplayNames = 1 << 0,
             DontOmitDevice = 1 << 1,
             DontIncludeInteractions = 1 << 2,
-            IgnoreBindingOverrides = 1 << 3,
         }
 
         public InputBinding(string path)
@@ -78,7 +77,7 @@ namespace UnityEngine.InputSystem
         /// <summary>The bound control's display name ("&lt;Keyboard&gt;/f" gives "F"); "" when unbound.</summary>
         public string ToDisplayString(DisplayStringOptions options = 0)
         {
-            string bound = (options & DisplayStringOptions.IgnoreBindingOverrides) != 0 ? path : effectivePath;
+            string bound = effectivePath;
             if (string.IsNullOrEmpty(bound))
             {
                 return "";

@@ -67,7 +67,6 @@ public class UnlockableItem
 {
     public string unlockableName;
     public bool hasBeenUnlockedByPlayer;
-    public bool alreadyUnlocked;
 }
 
 public class HUDManager : MonoBehaviour
@@ -135,7 +134,6 @@ namespace GameNetcodeStuff
         public Animator playerBodyAnimator;
 
         public ulong actualClientId;
-        public ulong playerClientId;
         public string playerUsername = "Player";
 
         public bool isPlayerControlled;
@@ -190,7 +188,6 @@ namespace LethalCompanyStandIn
             var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
             round.collidersAndRoomMaskAndDefault = LayerMask.GetMask("Default", "Room", "Colliders");
             round.occlusionCuller = new GameObject("OcclusionCuller").AddComponent<InteriorOcclusionCuller>();
-            round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Teleporter" });
             round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Bodycam" });
             var game = new StandInGame(round);
 
@@ -296,7 +293,6 @@ namespace LethalCompanyStandIn
             player.gameplayCamera = camera;
             player.meshContainer = model;
             player.actualClientId = clientId;
-            player.playerClientId = clientId;
             player.playerUsername = username;
             player.isPlayerControlled = true;
             return player;

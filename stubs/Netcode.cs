@@ -40,8 +40,6 @@ namespace Unity.Netcode
 
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => _connectedClientsIds;
         public CustomMessagingManager CustomMessagingManager { get; private set; }
@@ -75,23 +73,10 @@ namespace Unity.Netcode
             return true;
         }
 
-        public bool StartClient()
-        {
-            if (IsListening)
-            {
-                return false;
-            }
-
-            Start(StandInTransport.AssignedClientId, false);
-            return true;
-        }
-
         public void Shutdown(bool discardMessageQueue = false)
         {
             IsListening = false;
             IsServer = false;
-            IsHost = false;
-            IsClient = false;
             CustomMessagingManager = null;
             _connectedClientsIds.Clear();
         }
@@ -108,8 +93,6 @@ namespace Unity.Netcode
         {
             LocalClientId = localClientId;
             IsServer = host;
-            IsHost = host;
-            IsClient = true;
             IsListening = true;
             _connectedClientsIds.Clear();
             _connectedClientsIds.Add(localClientId);
@@ -129,9 +112,6 @@ namespace Unity.Netcode
         {
             _manager = manager;
         }
-
-        /// <summary>The client id this machine gets when it starts as a client.</summary>
-        public ulong AssignedClientId { get; set; } = 1;
 
         public List<(ulong ToClientId, string Name, byte[] Payload)> Sent { get; } = new List<(ulong, string, byte[])>();
 
@@ -223,9 +203,6 @@ namespace Unity.Netcode
             _handle = new FastBufferHandle { Data = new byte[size], MaxCapacity = Math.Max(size, maxSize) };
         }
 
-        public int Position => _handle.Position;
-        public int Length => _handle.Length;
-
         public static int GetWriteSize<T>(in T value) where T : unmanaged => Unsafe.SizeOf<T>();
 
         public void WriteValueSafe<T>(in T value) where T : unmanaged
@@ -264,10 +241,6 @@ namespace Unity.Netcode
         public FastBufferReader(byte[] buffer, Allocator copyAllocator)
         {
             _handle = new FastBufferHandle { Data = (byte[])buffer.Clone(), Length = buffer.Length };
-        }
-
-        public FastBufferReader(FastBufferWriter writer, Allocator copyAllocator) : this(writer.ToArray(), copyAllocator)
-        {
         }
 
         public int Position => _handle.Position;

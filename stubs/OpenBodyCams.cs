@@ -33,7 +33,7 @@ namespace OpenBodyCams.API
                 {
                     if (item.unlockableName == "Bodycam")
                     {
-                        return item.hasBeenUnlockedByPlayer || item.alreadyUnlocked;
+                        return item.hasBeenUnlockedByPlayer;
                     }
                 }
 

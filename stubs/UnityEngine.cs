@@ -236,12 +236,6 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-
-        public static T? FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
     }
 
     public sealed class GameObject : Object
@@ -677,18 +671,10 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float _seconds;
-
-        public WaitForSeconds(float seconds) => _seconds = seconds;
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         private readonly Stack<IEnumerator> _stack = new();
         private int _readyFrame;
-        private float _waitUntil;
         private Coroutine? _waitFor;
         internal bool _done;
 
@@ -701,12 +687,11 @@ namespace UnityEngine
             {
                 return true;
             }
-            if (Time.frameCount < _readyFrame || Time.time < _waitUntil - 1e-4f || (_waitFor != null && !_waitFor._done))
+            if (Time.frameCount < _readyFrame || (_waitFor != null && !_waitFor._done))
             {
                 return false;
             }
             _waitFor = null;
-            _waitUntil = 0f;
             while (true)
             {
                 IEnumerator top = _stack.Peek();
@@ -737,9 +722,6 @@ namespace UnityEngine
                     case IEnumerator nested:
                         _stack.Push(nested);
                         continue;
-                    case WaitForSeconds wait:
-                        _waitUntil = Time.time + wait._seconds;
-                        return false;
                     case Coroutine other:
                         _waitFor = other;
                         return false;
@@ -908,8 +890,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error] " + message);
         public static void LogException(Exception exception) => Console.WriteLine("[Exception] " + exception);
     }
@@ -929,8 +909,6 @@ namespace UnityEngine
             get => _parent;
             set => SetParent(value);
         }
-
-        public Transform root => _parent == null ? this : _parent.root;
 
         public int childCount => _children.Count;
 
@@ -1041,12 +1019,6 @@ namespace UnityEngine
         {
             get => _parent == null ? _localRotation : _parent.rotation * _localRotation;
             set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
-        }
-
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
         }
 
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
@@ -1215,9 +1187,9 @@ namespace UnityEngine
 
     public sealed class Animator : Behaviour
     {
-        private string? _state;
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => _state = stateName;
+        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        {
+        }
     }
 
     public class Renderer : Component
@@ -1316,11 +1288,9 @@ namespace UnityEngine
         {
             name = source.name;
             color = source.color;
-            mainTexture = source.mainTexture;
         }
 
         public Color color { get; set; } = Color.white;
-        public Texture? mainTexture { get; set; }
     }
 
     public class Texture : Object
@@ -1343,11 +1313,8 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             _pixels = new Color[width * height];
         }
-
-        public TextureFormat format { get; }
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -1461,11 +1428,8 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
@@ -1477,17 +1441,9 @@ namespace UnityEngine
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int value) => Math.Abs(value);
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
-        public static float Sqrt(float f) => MathF.Sqrt(f);
-        public static float Sin(float f) => MathF.Sin(f);
-        public static float Cos(float f) => MathF.Cos(f);
         public static float Tan(float f) => MathF.Tan(f);
-        public static float Acos(float f) => MathF.Acos(f);
-        public static float Atan(float f) => MathF.Atan(f);
-        public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 
     public struct Vector2Int : IEquatable<Vector2Int>
@@ -1522,10 +1478,6 @@ namespace UnityEngine
 
         public static Vector2 zero => new(0f, 0f);
         public static Vector2 one => new(1f, 1f);
-        public static Vector2 up => new(0f, 1f);
-        public static Vector2 down => new(0f, -1f);
-        public static Vector2 left => new(-1f, 0f);
-        public static Vector2 right => new(1f, 0f);
 
         public float magnitude => MathF.Sqrt(x * x + y * y);
         public float sqrMagnitude => x * x + y * y;
@@ -1539,14 +1491,7 @@ namespace UnityEngine
             }
         }
 
-        public void Normalize() => this = normalized;
-
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-        public static Vector2 Min(Vector2 a, Vector2 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
-        public static Vector2 Max(Vector2 a, Vector2 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
@@ -1590,11 +1535,8 @@ namespace UnityEngine
         public static Vector3 zero => new(0f, 0f, 0f);
         public static Vector3 one => new(1f, 1f, 1f);
         public static Vector3 up => new(0f, 1f, 0f);
-        public static Vector3 down => new(0f, -1f, 0f);
         public static Vector3 forward => new(0f, 0f, 1f);
-        public static Vector3 back => new(0f, 0f, -1f);
         public static Vector3 right => new(1f, 0f, 0f);
-        public static Vector3 left => new(-1f, 0f, 0f);
 
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -1608,8 +1550,6 @@ namespace UnityEngine
             }
         }
 
-        public void Normalize() => this = normalized;
-
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
         public static Vector3 Cross(Vector3 a, Vector3 b) =>
@@ -1618,15 +1558,8 @@ namespace UnityEngine
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public void Scale(Vector3 scale) => this = Scale(this, scale);
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sqr = Dot(onNormal, onNormal);
-            return sqr < float.Epsilon ? zero : onNormal * (Dot(vector, onNormal) / sqr);
-        }
 
 
         public static float Angle(Vector3 from, Vector3 to)
@@ -1700,34 +1633,6 @@ namespace UnityEngine
 
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                float m02 = 2f * (x * z + w * y), m12 = 2f * (y * z - w * x), m22 = 1f - 2f * (x * x + y * y);
-                float cosX = MathF.Sqrt(m02 * m02 + m22 * m22);
-                float ex = MathF.Atan2(-m12, cosX), ey, ez;
-                if (cosX > 1e-5f)
-                {
-                    ey = MathF.Atan2(m02, m22);
-                    ez = MathF.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z));
-                }
-                else
-                {
-                    ey = MathF.Atan2(-2f * (x * z - w * y), 1f - 2f * (y * y + z * z));
-                    ez = 0f;
-                }
-                return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
-            }
-            set => this = Euler(value);
-        }
-
-        private static float Wrap(float degrees)
-        {
-            degrees %= 360f;
-            return degrees < 0f ? degrees + 360f : degrees;
-        }
-
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -1794,12 +1699,6 @@ namespace UnityEngine
 
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return dot > 1f - 1e-6f ? 0f : MathF.Acos(dot) * 2f * Mathf.Rad2Deg;
-        }
-
         public Quaternion normalized
         {
             get
@@ -1807,16 +1706,6 @@ namespace UnityEngine
                 float n = MathF.Sqrt(Dot(this, this));
                 return n < float.Epsilon ? identity : new Quaternion(x / n, y / n, z / n, w / n);
             }
-        }
-
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            if (Dot(a, b) < 0f)
-            {
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            }
-            return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
         }
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
@@ -1928,10 +1817,6 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y)
-        {
-        }
-
         public Vector2 position => new(x, y);
         public Vector2 size => new(width, height);
         public Vector2 center => new(x + width / 2f, y + height / 2f);
@@ -1986,17 +1871,12 @@ namespace UnityEngine
             Encapsulate(bounds.max);
         }
 
-        public bool Contains(Vector3 point) =>
-            point.x >= min.x && point.y >= min.y && point.z >= min.z && point.x <= max.x && point.y <= max.y && point.z <= max.z;
-
         public override string ToString() => "Center: " + center + ", Extents: " + extents;
     }
 }
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
     public delegate void UnityAction<T0>(T0 arg0);
 
     public abstract class UnityEventBase
@@ -2014,26 +1894,9 @@ namespace UnityEngine.Events
         }
     }
 
-    public class UnityEvent : UnityEventBase
-    {
-        public void AddListener(UnityAction call) => _listeners.Add(call);
-
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-
-        public void Invoke()
-        {
-            foreach (Delegate listener in _listeners.ToArray())
-            {
-                ((UnityAction)listener)();
-            }
-        }
-    }
-
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
 
         public void Invoke(T0 arg0)
         {
