@@ -119,6 +119,7 @@ internal sealed class FaceTimeManager
         _preview = new OutgoingPreview(config, host, "LethalFaceTime.PhonePreview", true);
         _remoteScreens = new RemotePhoneScreens(config, host, _facingSync);
         _facing = config.DefaultFacing.Value;
+        SelfFacing = config.DefaultFacing.Value;
     }
 
     /// <summary>

@@ -40,24 +40,26 @@ public class KeybindTests
     [Fact]
     public void FlipKeyFlipsAndAnnouncesOwnFacingAndTheFarPlayersFacingPicksTheShot()
     {
-        using var session = new Session("[Camera]\nMountCameraOnPhone = false\n");
+        using var session = new Session("[Camera]\nMountCameraOnPhone = false\nDefaultFacing = Rear\n");
         session.CallOther();
         FaceTimeManager manager = FaceTimeManager.Instance;
+        // Before any flip the lobby hears the facing DefaultFacing gives.
+        Assert.Equal((byte)CameraFacing.Rear, LastAnnounced()[8]);
 
         session.Local.isTypingChat = true;
         Press(session, Key.F);
-        Assert.Equal(CameraFacing.Front, manager.SelfFacing);
+        Assert.Equal(CameraFacing.Rear, manager.SelfFacing);
         session.Local.isTypingChat = false;
         session.LocalPhone.ToggleActive(false);
         Press(session, Key.F);
-        Assert.Equal(CameraFacing.Front, manager.SelfFacing);
+        Assert.Equal(CameraFacing.Rear, manager.SelfFacing);
 
         session.LocalPhone.ToggleActive(true);
         Press(session, Key.F);
-        Assert.Equal(CameraFacing.Rear, manager.SelfFacing);
+        Assert.Equal(CameraFacing.Front, manager.SelfFacing);
         byte[] announced = LastAnnounced();
         Assert.Equal(0UL, System.BitConverter.ToUInt64(announced, 0));
-        Assert.Equal((byte)CameraFacing.Rear, announced[8]);
+        Assert.Equal((byte)CameraFacing.Front, announced[8]);
 
         // Our own flip is what the far end sees; this phone still shows the far player's front shot.
         session.Frames();
