@@ -153,6 +153,27 @@ public class CallTests
     }
 
     [Fact]
+    public void TheVideoLayerKeepsItsFitThroughALateFeedAndAReattach()
+    {
+        using var session = new Session();
+        Canvas canvas = session.LocalPhone.localPhoneModel.transform.Find("LocalPhoneModel/PhoneTop/PhoneCanvas").GetComponent<Canvas>();
+        var layer = new LethalFaceTime.Runtime.VideoLayer();
+
+        // Fitted before the feed arrives: the 256x192 feed letterboxes itself when it comes.
+        Assert.True(layer.TryAttach(canvas, "Fit", false));
+        layer.FitAspect(true);
+        layer.SetTexture(new Texture2D(256, 192));
+        Near(new Vector2(90f, 67.5f), layer.Rect.sizeDelta);
+
+        // A corner given while detached holds once attached.
+        layer.Detach();
+        layer.PlaceInCorner(LethalFaceTime.ScreenCorner.TopLeft, 0.4f, 0.05f);
+        Assert.True(layer.TryAttach(canvas, "Fit", false));
+        Near(new Vector2(0f, 1f), layer.Rect.anchorMin);
+        Near(new Vector2(36f, 36f), layer.Rect.sizeDelta);
+    }
+
+    [Fact]
     public void TheBodycamUpgradeGatesTheVideoAndTheHeldHandsetStaysOutOfIt()
     {
         using var session = new Session("[Compatibility]\nRequireBodyCamShipUpgrade = true\n");

@@ -41,7 +41,11 @@ namespace LethalFaceTime.Runtime
             if (canvas == null) return false;
             if (IsAttached && _canvas == canvas && _name == name) return true;
 
+            // Detach forgets the layout, but a corner or letterbox asked for while detached must hold once attached.
+            bool letterbox = _letterbox, cornerMode = _cornerMode;
             Detach();
+            _letterbox = letterbox;
+            _cornerMode = cornerMode;
             try
             {
                 _canvas = canvas;
@@ -74,6 +78,7 @@ namespace LethalFaceTime.Runtime
                 }
 
                 SetTexture(null);
+                ApplyRect();
                 return true;
             }
             catch (System.Exception e)
@@ -139,8 +144,8 @@ namespace LethalFaceTime.Runtime
             if(_effect != null)
                 _effect.enabled = texture != null && _appliedEffect > 0.001f;
 
-            // Corner mode reads the texture aspect, so a late-arriving feed can place itself after the layer is already up.
-            if (_cornerMode && texture != null) ApplyRect();
+            // Corner mode and the letterbox read the texture aspect, so a late-arriving feed can place itself after the layer is already up.
+            if ((_cornerMode || _letterbox) && texture != null) ApplyRect();
         }
 
         /// <summary>
