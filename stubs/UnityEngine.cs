@@ -1204,6 +1204,8 @@ namespace UnityEngine
         {
             get
             {
+                // As in Unity: an inactive renderer's bounds are empty, at the world origin.
+                if (!gameObject.activeInHierarchy) return new Bounds(Vector3.zero, Vector3.zero);
                 Bounds local = localBounds;
                 Vector3 min = local.min, max = local.max;
                 var world = new Bounds(transform.TransformPoint(min), Vector3.zero);

@@ -165,7 +165,7 @@ internal sealed class PhoneCameraRig : IDisposable
     {
         _measuredRoot = root;
         Bounds? bounds = null;
-        foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
+        foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>())
         {
             if (bounds == null)
             {

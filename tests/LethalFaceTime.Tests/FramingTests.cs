@@ -102,12 +102,20 @@ public class FramingTests
         }
 
         float smallDistance = StandOff(small);
-        Assert.True(StandOff(big) > smallDistance * 3f);
+        float bigDistance = StandOff(big);
+        Assert.True(bigDistance > smallDistance * 3f);
 
         StandOff(small);
         small.GetComponent<Renderer>().localBounds = new Bounds(new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 2f));
         Assert.Equal(smallDistance, StandOff(small), 3);
         rig.InvalidateMeasurement();
         Assert.True(StandOff(small) > smallDistance * 2f);
+
+        // A hidden part is left out of the measurement.
+        GameObject hidden = new GameObject("Hidden");
+        hidden.transform.SetParent(big.transform, false);
+        hidden.AddComponent<MeshRenderer>();
+        hidden.SetActive(false);
+        Assert.Equal(bigDistance, StandOff(big), 3);
     }
 }
