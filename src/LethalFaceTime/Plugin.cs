@@ -12,6 +12,7 @@ public sealed class Plugin : BaseUnityPlugin
 {
     private Harmony? _harmony;
     private bool _loggedTickFailure;
+    private bool _loggedLateTickFailure;
 
     internal static Plugin Instance { get; private set; } = null!;
     internal static ManualLogSource Log { get; private set; } = null!;
@@ -68,12 +69,12 @@ public sealed class Plugin : BaseUnityPlugin
         }
         catch (System.Exception exception)
         {
-            if (_loggedTickFailure)
+            if (_loggedLateTickFailure)
             {
                 return;
             }
 
-            _loggedTickFailure = true;
+            _loggedLateTickFailure = true;
             Log.LogError($"LethalFaceTime's late update threw; further occurrences suppressed: {exception}");
         }
     }
