@@ -67,6 +67,9 @@ namespace LethalFaceTime.Patches
                 return;
             }
 
+            // No line could be added, but the one free line still takes the first tip.
+            if (free == 1) { Write(lines, flip); return; }
+
             if (_warnedNoRoom) return;
             _warnedNoRoom = true;
             Plugin.Log.LogInfo("The HUD's " + lines.Length + " control-tip lines are all in use and a new one could not be added, so LethalFaceTime's keybinds are not shown there. They still work, and are listed under Settings > Keybinds.");
