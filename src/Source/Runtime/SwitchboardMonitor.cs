@@ -82,7 +82,8 @@ namespace LethalFaceTime.Runtime
             _previewCorner.Tick(Time.deltaTime);
             EnsureKnob();
 
-            if (_viewShared.Value != _active)
+            // While the switchboard is gone the shared flag waits for it rather than switching the view on every frame.
+            if (_viewShared.Value != _active && _switchboard != null)
             {
                 if (_viewShared.Value)
                 {
