@@ -180,6 +180,8 @@ namespace LethalFaceTime.Runtime
         {
             RectTransform parent = _video.rectTransform.parent as RectTransform;
             _video.uvRect = new Rect(0f, 0f, 1f, 1f);
+            // The scanline repeat follows the rect's height, so the next SetLook works it out again.
+            _appliedEffect = -1f;
 
             if (_cornerMode)
             {
