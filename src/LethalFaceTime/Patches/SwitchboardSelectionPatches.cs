@@ -14,7 +14,7 @@ namespace LethalFaceTime.Patches
         {
             try
             {
-                var monitor = LethalFaceTime.Runtime.FaceTimeManager.Instance?.SwitchboardMonitor;
+                var monitor = FaceTimeManager.Instance?.SwitchboardMonitor;
                 if (monitor == null) return true;
                 // handled = our switchboard navigation has taken this input, so don't let the vanilla method move the real selection too
                 return !monitor.TryConsumeSelectionChange(change);

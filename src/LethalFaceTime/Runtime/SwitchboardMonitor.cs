@@ -38,7 +38,7 @@ namespace LethalFaceTime.Runtime
         private readonly SwitchboardScreenSurface _surface;
         private readonly OutgoingPreview _preview;        // your camera, as in your own phone
         private readonly NetworkedCorner _previewCorner;  // which corner the preview sits in, for everyone
-        private Scoops.gameobjects.SwitchboardPhone _switchboard;
+        private SwitchboardPhone _switchboard;
         private GameObject _knob;
 
         private FaceTimeFeed _feed;
@@ -122,8 +122,8 @@ namespace LethalFaceTime.Runtime
             // The caller's outward feed counts as live only while the other player's phone is
             // OPEN. Their call state can still have us "connected" on a closed phone; gating the
             // camera and the preview here covers that.
-            if (snapshot.RemotePhone is PlayerPhone &&
-                !LethalPhonesBridge.IsPhoneOpen((PlayerPhone)snapshot.RemotePhone))
+            if (snapshot.RemotePhone is PlayerPhone remotePlayerPhone &&
+                !LethalPhonesBridge.IsPhoneOpen(remotePlayerPhone))
             {
                 _surface.SetTexture(null);
                 _localPose.Release();
@@ -146,9 +146,9 @@ namespace LethalFaceTime.Runtime
             // Whose view is this? The caller's own. If it is YOUR OWN, follow the camera you
             // have selected, front or rear.
             bool isLocal = IsLocalPlayer(target);
-            _selfFacing = (CameraFacing)(isLocal && FaceTimeManager.Instance != null
-                ? (int)FaceTimeManager.Instance.SelfFacing
-                : 0);
+            _selfFacing = isLocal && FaceTimeManager.Instance != null
+                ? FaceTimeManager.Instance.SelfFacing
+                : CameraFacing.Front;
             bool rear = isLocal && _selfFacing == CameraFacing.Rear;
             _rig.RearFacing = rear;
 
@@ -496,7 +496,7 @@ namespace LethalFaceTime.Runtime
         private const string LayerName = "LethalFaceTime.SwitchboardScreen";
 
         private readonly FaceTimeConfig _config;
-        private Scoops.gameobjects.SwitchboardPhone _switchboard;
+        private SwitchboardPhone _switchboard;
         private Canvas _canvas;
         private bool _warnedNoCanvas;
 
@@ -514,7 +514,7 @@ namespace LethalFaceTime.Runtime
         // draw over the SAME surface rather than finding its own copy of it.
         public Canvas Canvas => _canvas;
 
-        public bool TryAttach(Scoops.gameobjects.SwitchboardPhone switchboard)
+        public bool TryAttach(SwitchboardPhone switchboard)
         {
             if (switchboard == null)
                 return false;
@@ -540,7 +540,7 @@ namespace LethalFaceTime.Runtime
             return true;
         }
 
-        private Canvas FindCanvas(Scoops.gameobjects.SwitchboardPhone switchboard)
+        private Canvas FindCanvas(SwitchboardPhone switchboard)
         {
             Transform screen = LethalPhonesBridge.FindSwitchboardScreen(switchboard);
             Canvas canvas = screen != null ? screen.GetComponentInChildren<Canvas>(true) : null;
