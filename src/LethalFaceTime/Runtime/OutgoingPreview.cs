@@ -184,9 +184,9 @@ internal sealed class OutgoingPreview : IDisposable
             ReleaseFeed();
         }
 
-        var aspect = _config.Resolution;
+        var resolution = _config.Resolution;
         var height = Mathf.Max(_config.PreviewResolutionHeight.Value, 16);
-        var ratio = aspect.y > 0 ? aspect.x / (float)aspect.y : 4f / 3f;
+        var ratio = resolution.y > 0 ? resolution.x / (float)resolution.y : 4f / 3f;
         var width = Mathf.Max(Mathf.RoundToInt(height * ratio), 16);
         _feed = FaceTimeFeed.TryCreate(_config, _host, new Vector2Int(width, height),
             _config.PreviewFramerate.Value);
