@@ -153,10 +153,8 @@ internal sealed class FacingSync
     {
         FastBufferWriter writer = new FastBufferWriter(FastBufferWriter.GetWriteSize(subject) + 2, Allocator.TempJob);
         writer.WriteValueSafe(subject);
-        byte f = (byte)facing;
-        writer.WriteValueSafe(f);
-        f = (byte)corner;
-        writer.WriteValueSafe(f);
+        writer.WriteValueSafe((byte)facing);
+        writer.WriteValueSafe((byte)corner);
         return writer;
     }
 
