@@ -59,8 +59,6 @@ namespace UnityEngine.InputSystem
         [Flags]
         public enum DisplayStringOptions
         {
-            DontUseShortDisplayNames = 1 << 0,
-            DontOmitDevice = 1 << 1,
             DontIncludeInteractions = 1 << 2,
         }
 
